@@ -50,7 +50,6 @@ namespace sicknano
                         try
                         {
                             int nread = this.Client.Receive(buf, bufSize, SocketFlags.None);
-                            stat.TotalDatagrams++;
                             byte[] datagram = new byte[nread];
                             Buffer.BlockCopy(buf, 0, datagram, 0, nread);
                             OnReceived?.Invoke(datagram);
@@ -344,8 +343,6 @@ namespace sicknano
             this.protocol = new Protocol();
             this.protocol.OnMeasurementReceived = (Protocol protocol) =>
             {
-                stat.TotalMeasurementData++;
-
                 this.maxReflex = protocol.MaxReflex;
                 this.maxIntensity = protocol.MaxIntensity;
                 this.frame++;
