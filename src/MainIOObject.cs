@@ -165,7 +165,7 @@ namespace sicknano
                     for (int i = 0; i < this.LidarPoint2Ds.Length; i++)
                         this.LidarPoint2Ds[i] = new LidarPoint2D();
                 }
-                for (int i = 0; i < this.MeasurementData.Measurements.Length; i++)
+                for (int i = 0; i < this.MeasurementData.BeamsCount; i++)
                 {
                     Measurement m = this.MeasurementData.Measurements[i];
                     double angle = this.configuration.ActualStartAngle + this.configuration.ActualAngularResolution * i;
@@ -354,13 +354,13 @@ namespace sicknano
                 {
                     this.scanNumber = protocol.Header.ScanNumber;
                     protocol.UpdateLidarPoint2D(this.mirror, this.ReflexRange);
-                    base.cachedLidar = protocol.LidarPoint2Ds
+                    base.cachedLidar = protocol.LidarPoint2Ds.Take((int)protocol.MeasurementData.BeamsCount)
                         .Where(pt => pt.th >= this.angleStart
                             && pt.th <= this.angleEnd
                             && pt.d > this.minDist
                             && pt.d < this.maxDist)
                         .ToArray();
-                    this.maxReflex = this.cachedLidar.Select(p => p.intensity).Max();
+                    this.maxReflex = this.cachedLidar.Select(p => p.intensity).DefaultIfEmpty().Max();
                     this.output();
                 }
 
