@@ -174,7 +174,7 @@ namespace sicknano
                     p.th = (float)(mirror ? -angle : angle);
                     p.d = m.Distance;
                     int rssi = m.Rssi < 0 ? 0 : m.Rssi;
-                    p.intensity = rssi / (float)ReflexRange;
+                    p.intensity = rssi / ReflexRange;
                     var dist = p.d;
                     if (dist < 10) dist = int.MaxValue;
                     reflex = Math.Max(reflex, rssi / (double)dist);
